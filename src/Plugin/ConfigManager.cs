@@ -1,0 +1,31 @@
+using Newtonsoft.Json;
+using System.IO;
+
+namespace Plugin
+{
+    public abstract class BaseConfig
+    {
+        // 排除属性序列化
+        [JsonIgnore]
+        public abstract string ConfigName { get; }
+        public void Save()
+        {
+            string jSON = Newtonsoft.Json.JsonConvert.SerializeObject(this);
+            System.IO.File.WriteAllText(System.IO.Path.Combine("Plugins", this.ConfigName + ".dat"), jSON);
+        }
+        private T Load<T>() where T : BaseConfig
+        {
+            T result = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(System.IO.File.ReadAllText(System.IO.Path.Combine("Plugins", this.ConfigName + ".dat")));
+            return result;
+        }
+        public void Load()
+        {
+            //if dat not exist,create it and set default
+            if (!System.IO.File.Exists(System.IO.Path.Combine("Plugins", this.ConfigName + ".dat")))
+            {
+                System.IO.File.WriteAllText(System.IO.Path.Combine("Plugins", this.ConfigName + ".dat"), "{}");
+            }
+            Newtonsoft.Json.JsonConvert.PopulateObject(System.IO.File.ReadAllText(System.IO.Path.Combine("Plugins", this.ConfigName + ".dat")), this);
+        }
+    }
+}
