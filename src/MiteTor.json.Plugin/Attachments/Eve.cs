@@ -213,6 +213,32 @@ namespace Plugin
                         if (sysmsg.GetAttribute("type") == "revokemsg")
                         {
                             var revokemsgNode_NewMsgId = ulong.Parse(xmlDoc.SelectSingleNode("sysmsg/revokemsg/newmsgid").InnerText);
+                            var revoked = new ContentArgs
+                            {
+                                MsgType = (EveEntitys.MessageType)message.MsgType,
+                                Text = xmlDoc.SelectSingleNode("sysmsg/revokemsg/replacemsg")?.InnerText ?? "",
+                                NewMsgID = revokemsgNode_NewMsgId
+                            };
+                            if (fromUsername.EndsWith("@chatroom") || fromUsername.EndsWith("@im.chatroom"))
+                            {
+                                sender.OnGroupRevokeMsg(new ReceiveGroupMessageArgs
+                                {
+                                    Group = await sender.GetOrUpdateGroup(fromUsername),
+                                    GroupUsername = fromUsername,
+                                    CreateTime = createTime,
+                                    Content = revoked
+                                });
+                            }
+                            else
+                            {
+                                sender.OnFriendRevokeMsg(new ReceiveFriendMessageArgs
+                                {
+                                    Sender = await sender.GetOrUpdateFriend(fromUsername),
+                                    Username = fromUsername,
+                                    CreateTime = createTime,
+                                    Content = revoked
+                                });
+                            }
                         }
 
                         if (sysmsg.GetAttribute("type") == "sysmsgtemplate")
@@ -313,6 +339,22 @@ namespace Plugin
                                 }
 
                             }
+
+                            if (System.Text.RegularExpressions.Regex.IsMatch(node_Template.InnerText, @"移出(了)*群(聊|組)"))
+                            {
+                                var group = await sender.GetOrUpdateGroup(fromUsername);
+                                foreach (XmlElement member in sysmsg.SelectNodes("sysmsgtemplate/content_template/link_list/link[@name='kickoutname']/memberlist/member"))
+                                {
+                                    var username = member.SelectSingleNode("username").InnerText;
+                                    sender.OnGroupMemberQuit(new ReceiveGroupMemberQuitArgs
+                                    {
+                                        Group = group,
+                                        GroupUsername = fromUsername,
+                                        Member = group.GroupMembers.GetOrDefault(username, member.SelectSingleNode("nickname")?.InnerText),
+                                        MemberUsername = username
+                                    });
+                                }
+                            }
                         }
 
                         if (sysmsg.GetAttribute("type") == "paymsg")
@@ -370,7 +412,7 @@ namespace Plugin
                 if (message.MsgType == 51)
                 {
                 }
-                else if ("filehelper,newsapp,fmessage,weibo,qqmail,tmessage,qmessage,qqsync,floatbottle,lbsapp,shakeapp,medianote,qqfriend,readerapp,blogapp,facebookapp,masssendapp,meishiapp,feedsapp,voip,blogappweixin,weixin,brandsessionholder,weixinreminder,officialaccounts,notification_messages,wxitil,userexperience_alarm,notification_messages".Contains(fromUsername))
+                else if (Conts.BACK_USERNAME.Contains(fromUsername))
                 {
                 }
                 else if (fromUsername == sender.WX.UserLogin.Username)
