@@ -23,6 +23,7 @@ namespace Plugin.Tests
             {
                 UserName = "g1@chatroom",
                 NickName = "Group One",
+                Version = 1,
                 ChatRoomMember = { new ContactInfo { UserName = "wxid_m1", NickName = "M1", DisplayName = "Mem" } }
             };
             Eve.InitPluginEve();
@@ -170,7 +171,7 @@ namespace Plugin.Tests
             Assert.Equal(new[] { "wxid_a-nick", "wxid_b-nick" }, invited.Select(t => t.Member?.Nickname));
             Assert.All(invited, t => Assert.Equal(("wxid_me", "Me", false, "g1@chatroom"), (t.InviterUsername, t.Inviter?.Nickname, t.IsQRCode, t.GroupUsername)));
             var scanned = got.Single(t => t.MemberUsername == "wxid_q");
-            Assert.Equal(("wxid_m1", true), (scanned.Inviter?.Username, scanned.IsQRCode));
+            Assert.Equal(("wxid_m1", "Mem", true), (scanned.Inviter?.Username, scanned.Inviter?.DisplayName, scanned.IsQRCode));
         }
 
         [Fact]

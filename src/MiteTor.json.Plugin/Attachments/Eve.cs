@@ -42,7 +42,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveNewFriend?.Invoke(sender, e));
+                Task.Run(() => ReceiveNewFriend?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -54,7 +54,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveFriendMessage?.Invoke(sender, e));
+                Task.Run(() => ReceiveFriendMessage?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -66,7 +66,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveGroupMessage?.Invoke(sender, e));
+                Task.Run(() => ReceiveGroupMessage?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -78,7 +78,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveGroupMemberEnter?.Invoke(sender, e));
+                Task.Run(() => ReceiveGroupMemberEnter?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -90,7 +90,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveGroupMemberQuit?.Invoke(sender, e));
+                Task.Run(() => ReceiveGroupMemberQuit?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -102,7 +102,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveGroupNameChange?.Invoke(sender, e));
+                Task.Run(() => ReceiveGroupNameChange?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -114,7 +114,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveSystemMessage?.Invoke(sender, e));
+                Task.Run(() => ReceiveSystemMessage?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -126,7 +126,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveOtherDeviceMessage?.Invoke(sender, e));
+                Task.Run(() => ReceiveOtherDeviceMessage?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -138,7 +138,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveGroupRevokeMsg?.Invoke(sender, e));
+                Task.Run(() => ReceiveGroupRevokeMsg?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -150,7 +150,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveFriendRevokeMsg?.Invoke(sender, e));
+                Task.Run(() => ReceiveFriendRevokeMsg?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -162,7 +162,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveQRCodePay?.Invoke(sender, e));
+                Task.Run(() => ReceiveQRCodePay?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -179,12 +179,12 @@ namespace Plugin
         {
             foreach (var item in e)
             {
-                ReciveMsg(sender, item);
+                ReciveMsg(sender, item).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             return Task.CompletedTask;
         }
 
-        private static async void ReciveMsg(this TLS_BFClent sender, WeChat.Pb.Entites.AddMsg message)
+        private static async Task ReciveMsg(this TLS_BFClent sender, WeChat.Pb.Entites.AddMsg message)
         {
             if (message is not null)
             {
@@ -372,8 +372,10 @@ namespace Plugin
                             });
                         }
                     }
-                    catch
-                    { }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(ex.ToString());
+                    }
                     return;
                 }
                 else if (message.MsgType == 10000 || message.MsgType == 10003)
@@ -522,13 +524,19 @@ namespace Plugin
                 l1 = new();
                 StaticData.GroupContacts.TryAdd(sender.WX.UserLogin, l1);
                 group = await sender.GetOrUpdateGroup(groupUsername);
-                l1.Add(group);
+                if (group != null)
+                {
+                    l1.Add(group);
+                }
             }
 
             if (!l1.Any(t => t.Username == groupUsername))
             {
                 group = await sender.GetOrUpdateGroup(groupUsername);
-                l1.Add(group);
+                if (group != null)
+                {
+                    l1.Add(group);
+                }
             }
             else
             {
@@ -541,7 +549,7 @@ namespace Plugin
                 var people = await WeClient.Contact.GetContact(sender.WX.UserLogin.OriginalId, new List<string>() { username }, groupUsername);
                 var cts = people.ContactList.FirstOrDefault();
                 person = new GroupMemberArgs(cts);
-                group.GroupMembers.TryAdd(person.Username, person);
+                group?.GroupMembers.TryAdd(person.Username, person);
             }
             return person;
         }
@@ -549,7 +557,7 @@ namespace Plugin
         private static async Task<GroupMemberCollection?> GetOrUpdateGroupMembers(this TLS_BFClent sender, string fromUsername, uint clientVersion, bool cache = true)
         {
             var group = await sender.GetOrUpdateGroup(fromUsername);
-            if (!group.GroupMembers.IsEmpty && !cache)
+            if (group.GroupMembers.IsEmpty || !cache)
             {
                 var response = await WeClient.Group.GetGroupMembersDetial(sender.WX.UserLogin.OriginalId, fromUsername, clientVersion);
                 var d = new GroupMemberCollection()
