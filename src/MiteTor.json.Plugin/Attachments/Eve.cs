@@ -42,7 +42,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveNewFriend?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => ReceiveNewFriend?.Invoke(sender, e)).LogFaults();
             }
             catch (Exception ex)
             {
@@ -54,7 +54,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveFriendMessage?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => ReceiveFriendMessage?.Invoke(sender, e)).LogFaults();
             }
             catch (Exception ex)
             {
@@ -66,7 +66,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveGroupMessage?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => ReceiveGroupMessage?.Invoke(sender, e)).LogFaults();
             }
             catch (Exception ex)
             {
@@ -78,7 +78,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveGroupMemberEnter?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => ReceiveGroupMemberEnter?.Invoke(sender, e)).LogFaults();
             }
             catch (Exception ex)
             {
@@ -90,7 +90,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveGroupMemberQuit?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => ReceiveGroupMemberQuit?.Invoke(sender, e)).LogFaults();
             }
             catch (Exception ex)
             {
@@ -102,7 +102,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveGroupNameChange?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => ReceiveGroupNameChange?.Invoke(sender, e)).LogFaults();
             }
             catch (Exception ex)
             {
@@ -114,7 +114,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveSystemMessage?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => ReceiveSystemMessage?.Invoke(sender, e)).LogFaults();
             }
             catch (Exception ex)
             {
@@ -126,7 +126,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveOtherDeviceMessage?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => ReceiveOtherDeviceMessage?.Invoke(sender, e)).LogFaults();
             }
             catch (Exception ex)
             {
@@ -138,7 +138,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveGroupRevokeMsg?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => ReceiveGroupRevokeMsg?.Invoke(sender, e)).LogFaults();
             }
             catch (Exception ex)
             {
@@ -150,7 +150,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveFriendRevokeMsg?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => ReceiveFriendRevokeMsg?.Invoke(sender, e)).LogFaults();
             }
             catch (Exception ex)
             {
@@ -162,7 +162,7 @@ namespace Plugin
         {
             try
             {
-                Task.Run(() => ReceiveQRCodePay?.Invoke(sender, e)).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => ReceiveQRCodePay?.Invoke(sender, e)).LogFaults();
             }
             catch (Exception ex)
             {
@@ -179,7 +179,7 @@ namespace Plugin
         {
             foreach (var item in e)
             {
-                ReciveMsg(sender, item).ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
+                ReciveMsg(sender, item).LogFaults();
             }
             return Task.CompletedTask;
         }
@@ -635,6 +635,12 @@ namespace Plugin
             DateTime dtStart = new DateTime(1970, 1, 1).ToLocalTime();
             dtStart = dtStart.AddSeconds(timespan);
             return dtStart;
+        }
+
+        // Writes the exception of a task that fails, as the catch blocks here do.
+        private static void LogFaults(this Task task)
+        {
+            task.ContinueWith(t => Console.WriteLine(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         #endregion
