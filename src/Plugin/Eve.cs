@@ -179,18 +179,18 @@ namespace Plugin
         {
             foreach (var item in e)
             {
-                ReciveMsg(sender, item).LogFaults();
+                ReceiveMsg(sender, item).LogFaults();
             }
             return Task.CompletedTask;
         }
 
-        private static async Task ReciveMsg(this TLS_BFClent sender, WeChat.Pb.Entites.AddMsg message)
+        private static async Task ReceiveMsg(this TLS_BFClent sender, WeChat.Pb.Entites.AddMsg message)
         {
             if (message is not null)
             {
                 DateTime createTime = message.CreateTime.GetTime();
                 string content = message.Content.String_t;
-                string cu = message.ToUserName.String_t;
+                string toUsername = message.ToUserName.String_t;
                 string fromUsername;
                 fromUsername = message.FromUserName.String_t;
                 if (message.MsgType == 10002)
@@ -318,7 +318,7 @@ namespace Plugin
                                 }
 
                                 var group = await sender.GetOrUpdateGroup(fromUsername);
-                                var groupMember = await sender.GetOrUpdateGroupMembers(fromUsername, group.GroupMembers.ClientVersion);
+                                var groupMembers = await sender.GetOrUpdateGroupMembers(fromUsername, group.GroupMembers.ClientVersion);
                                 var isQRCodeMode = false;
                                 if (node_Template.InnerText.Contains("二维码") || node_Template.InnerText.Contains("QR Code"))
                                 {
@@ -330,9 +330,9 @@ namespace Plugin
                                     {
                                         Group = group,
                                         GroupUsername = fromUsername,
-                                        Inviter = groupMember.GetOrDefault(inviter.Username, inviter.Nickname),
+                                        Inviter = groupMembers.GetOrDefault(inviter.Username, inviter.Nickname),
                                         InviterUsername = inviter.Username,
-                                        Member = groupMember.GetOrDefault(item.Username, item.Nickname),
+                                        Member = groupMembers.GetOrDefault(item.Username, item.Nickname),
                                         MemberUsername = item.Username,
                                         IsQRCode = isQRCodeMode
                                     });
@@ -382,7 +382,7 @@ namespace Plugin
                 {
                     var args = new ReceiveSystemMessageArgs
                     {
-                        ToUsername = cu,
+                        ToUsername = toUsername,
                         FromeUsername = fromUsername,
                         Content = content,
                     };
@@ -422,7 +422,7 @@ namespace Plugin
                     var args = new ReceiveOtherDeviceMessageArgs
                     {
                         CreateTime = createTime,
-                        ToUsername = cu,
+                        ToUsername = toUsername,
                         Username = fromUsername,
                         Content = new()
                         {
@@ -442,10 +442,10 @@ namespace Plugin
                 }
                 else if (fromUsername.EndsWith("@chatroom") || fromUsername.EndsWith("@im.chatroom"))
                 {
-                    Match regex = System.Text.RegularExpressions.Regex.Match(content, @"^(?<username>[\d\w-@]+):\n(?<content>.*?)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
-                    if (regex.Success)
+                    Match match = System.Text.RegularExpressions.Regex.Match(content, @"^(?<username>[\d\w-@]+):\n(?<content>.*?)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
+                    if (match.Success)
                     {
-                        var username = regex.Groups["username"].Value;
+                        var username = match.Groups["username"].Value;
                         var grpUsername = fromUsername;
                         ReceiveGroupMessageArgs args = new()
                         {
@@ -458,7 +458,7 @@ namespace Plugin
                             Content = new()
                             {
                                 MsgType = (EveEntitys.MessageType)message.MsgType,
-                                Text = regex.Groups["content"].Value ?? "",
+                                Text = match.Groups["content"].Value ?? "",
                                 Buffer = message.ImgBuf.Buffer,
                                 MsgID = message.MsgId,
                                 NewMsgID = message.NewMsgId
@@ -467,14 +467,14 @@ namespace Plugin
                         if (message.MsgType != 1)
                         {
                             args.Content.Text = message.PushContent ?? "";
-                            args.Content.Xml = System.Text.RegularExpressions.Regex.Replace(regex.Groups["content"].Value, @"^(<\?xml version=""1.0""\?>)", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).TrimStart('\n').TrimEnd('\n');
+                            args.Content.Xml = System.Text.RegularExpressions.Regex.Replace(match.Groups["content"].Value, @"^(<\?xml version=""1.0""\?>)", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).TrimStart('\n').TrimEnd('\n');
                         }
                         if (!string.IsNullOrEmpty(message.MsgSource) && message.MsgSource.Contains("atuserlist"))
                         {
                             var xmlDocument = new System.Xml.XmlDocument();
                             xmlDocument.LoadXml(message.MsgSource);
-                            var xdd = (XmlElement)xmlDocument.SelectSingleNode("msgsource").SelectSingleNode("atuserlist");
-                            args.Content.AtUsernameList = xdd.InnerText.Split(",").ToList();
+                            var atUserList = (XmlElement)xmlDocument.SelectSingleNode("msgsource").SelectSingleNode("atuserlist");
+                            args.Content.AtUsernameList = atUserList.InnerText.Split(",").ToList();
                         }
                         sender.OnGroupMessage(args);
                     }
@@ -507,48 +507,48 @@ namespace Plugin
 
         private static async Task<ContactArgs?> GetOrUpdateFriend(this TLS_BFClent sender, string fromUsername, bool cache = true)
         {
-            if (!StaticData.FriendContacts.TryGetValue(sender.WX.UserLogin, out var l1) || !l1.Any(t => t.Username == fromUsername) || !cache)
+            if (!StaticData.FriendContacts.TryGetValue(sender.WX.UserLogin, out var friends) || !friends.Any(t => t.Username == fromUsername) || !cache)
             {
                 var people = await WeClient.Contact.BatchGetContact(sender.WX.UserLogin.OriginalId, new List<string> { fromUsername });
-                l1 = people.ContactList.Select(t => new ContactArgs(t.Contact)).ToList();
+                friends = people.ContactList.Select(t => new ContactArgs(t.Contact)).ToList();
             }
-            return l1.FirstOrDefault(t => t.Username == fromUsername);
+            return friends.FirstOrDefault(t => t.Username == fromUsername);
         }
 
         private static async Task<GroupMemberArgs?> GetOrUpdateGroupMember(this TLS_BFClent sender, string groupUsername, string username, bool cache = true)
         {
             GroupArgs? group = new();
 
-            if (!StaticData.GroupContacts.TryGetValue(sender.WX.UserLogin, out var l1))
+            if (!StaticData.GroupContacts.TryGetValue(sender.WX.UserLogin, out var groups))
             {
-                l1 = new();
-                StaticData.GroupContacts.TryAdd(sender.WX.UserLogin, l1);
+                groups = new();
+                StaticData.GroupContacts.TryAdd(sender.WX.UserLogin, groups);
                 group = await sender.GetOrUpdateGroup(groupUsername);
                 if (group != null)
                 {
-                    l1.Add(group);
+                    groups.Add(group);
                 }
             }
 
-            if (!l1.Any(t => t.Username == groupUsername))
+            if (!groups.Any(t => t.Username == groupUsername))
             {
                 group = await sender.GetOrUpdateGroup(groupUsername);
                 if (group != null)
                 {
-                    l1.Add(group);
+                    groups.Add(group);
                 }
             }
             else
             {
-                group = l1.FirstOrDefault(t => t.Username == groupUsername);
+                group = groups.FirstOrDefault(t => t.Username == groupUsername);
             }
             var person = group?.GroupMembers?.Get(username);
 
             if (person == null || person.Nickname == null || !cache)
             {
                 var people = await WeClient.Contact.GetContact(sender.WX.UserLogin.OriginalId, new List<string>() { username }, groupUsername);
-                var cts = people.ContactList.FirstOrDefault();
-                person = new GroupMemberArgs(cts);
+                var contact = people.ContactList.FirstOrDefault();
+                person = new GroupMemberArgs(contact);
                 group?.GroupMembers.TryAdd(person.Username, person);
             }
             return person;
@@ -560,7 +560,7 @@ namespace Plugin
             if (group.GroupMembers.IsEmpty || !cache)
             {
                 var response = await WeClient.Group.GetGroupMembersDetial(sender.WX.UserLogin.OriginalId, fromUsername, clientVersion);
-                var d = new GroupMemberCollection()
+                var members = new GroupMemberCollection()
                 {
                     ClientVersion = response.ServerVersion
                 };
@@ -577,10 +577,10 @@ namespace Plugin
                             IsAdmin = item.ChatroomMemberFlag > 2000,
                             InviterUsername = item.InviterUserName
                         };
-                        d.TryAdd(member.Username, member);
+                        members.TryAdd(member.Username, member);
                     }
                 }
-                AddOrUpdateGroupMember(group, d);
+                AddOrUpdateGroupMember(group, members);
             }
             return group.GroupMembers;
         }
@@ -614,26 +614,26 @@ namespace Plugin
 
         private static async Task<GroupArgs?> GetOrUpdateGroup(this TLS_BFClent sender, string fromUsername, bool cache = true)
         {
-            if (!StaticData.GroupContacts.TryGetValue(sender.WX.UserLogin, out var l1) || !l1.Any(t => t.Username == fromUsername) || !cache)
+            if (!StaticData.GroupContacts.TryGetValue(sender.WX.UserLogin, out var groups) || !groups.Any(t => t.Username == fromUsername) || !cache)
             {
-                var groups = await WeClient.Contact.BatchGetContact(sender.WX.UserLogin.OriginalId, new List<string> { fromUsername });
-                l1 = groups.ContactList.Select(t => new GroupArgs(t.Contact)).ToList();
+                var response = await WeClient.Contact.BatchGetContact(sender.WX.UserLogin.OriginalId, new List<string> { fromUsername });
+                groups = response.ContactList.Select(t => new GroupArgs(t.Contact)).ToList();
             }
-            return l1.FirstOrDefault(t => t.Username == fromUsername);
+            return groups.FirstOrDefault(t => t.Username == fromUsername);
         }
 
         public static event Action<object, string>? Log;
 
-        public static void OnLog(object t1, string msg)
+        public static void OnLog(object sender, string msg)
         {
-            Log?.Invoke(t1, msg);
+            Log?.Invoke(sender, msg);
         }
         #endregion
         #region 方法
-        public static DateTime GetTime(this uint timespan)
+        public static DateTime GetTime(this uint timestamp)
         {
             DateTime dtStart = new DateTime(1970, 1, 1).ToLocalTime();
-            dtStart = dtStart.AddSeconds(timespan);
+            dtStart = dtStart.AddSeconds(timestamp);
             return dtStart;
         }
 
