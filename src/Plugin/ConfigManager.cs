@@ -10,13 +10,12 @@ namespace Plugin
         public abstract string ConfigName { get; }
         public void Save()
         {
-            string jSON = Newtonsoft.Json.JsonConvert.SerializeObject(this);
-            System.IO.File.WriteAllText(System.IO.Path.Combine("Plugins", this.ConfigName + ".dat"), jSON);
+            string json = Newtonsoft.Json.JsonConvert.SerializeObject(this);
+            System.IO.File.WriteAllText(System.IO.Path.Combine("Plugins", this.ConfigName + ".dat"), json);
         }
         private T Load<T>() where T : BaseConfig
         {
-            T result = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(System.IO.File.ReadAllText(System.IO.Path.Combine("Plugins", this.ConfigName + ".dat")));
-            return result;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(System.IO.File.ReadAllText(System.IO.Path.Combine("Plugins", this.ConfigName + ".dat")));
         }
         public void Load()
         {

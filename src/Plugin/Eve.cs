@@ -191,8 +191,7 @@ namespace Plugin
                 DateTime createTime = message.CreateTime.GetTime();
                 string content = message.Content.String_t;
                 string toUsername = message.ToUserName.String_t;
-                string fromUsername;
-                fromUsername = message.FromUserName.String_t;
+                string fromUsername = message.FromUserName.String_t;
                 if (message.MsgType == 10002)
                 {
                     try
@@ -446,13 +445,12 @@ namespace Plugin
                     if (match.Success)
                     {
                         var username = match.Groups["username"].Value;
-                        var grpUsername = fromUsername;
                         ReceiveGroupMessageArgs args = new()
                         {
-                            Sender = await sender.GetOrUpdateGroupMember(grpUsername, username),
+                            Sender = await sender.GetOrUpdateGroupMember(fromUsername, username),
 
                             Username = username,
-                            Group = await sender.GetOrUpdateGroup(grpUsername),
+                            Group = await sender.GetOrUpdateGroup(fromUsername),
                             GroupUsername = fromUsername,
                             CreateTime = createTime,
                             Content = new()
@@ -473,7 +471,7 @@ namespace Plugin
                         {
                             var xmlDocument = new System.Xml.XmlDocument();
                             xmlDocument.LoadXml(message.MsgSource);
-                            var atUserList = (XmlElement)xmlDocument.SelectSingleNode("msgsource").SelectSingleNode("atuserlist");
+                            var atUserList = xmlDocument.SelectSingleNode("msgsource").SelectSingleNode("atuserlist");
                             args.Content.AtUsernameList = atUserList.InnerText.Split(",").ToList();
                         }
                         sender.OnGroupMessage(args);
