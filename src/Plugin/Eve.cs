@@ -192,7 +192,7 @@ namespace Plugin
                 string content = message.Content.String_t;
                 string toUsername = message.ToUserName.String_t;
                 string fromUsername = message.FromUserName.String_t;
-                if (message.MsgType == 10002)
+                if (message.MsgType == (int)MessageType.SysMsg)
                 {
                     try
                     {
@@ -377,7 +377,7 @@ namespace Plugin
                     }
                     return;
                 }
-                else if (message.MsgType == 10000 || message.MsgType == 10003)
+                else if (message.MsgType == (int)MessageType.System || message.MsgType == (int)MessageType.SystemNotice)
                 {
                     var args = new ReceiveSystemMessageArgs
                     {
@@ -388,7 +388,7 @@ namespace Plugin
                     sender.OnSystemMessage(args);
                     return;
                 }
-                else if (message.MsgType == 37)// 添加好友请求
+                else if (message.MsgType == (int)MessageType.FriendRequest)// 添加好友请求
                 {
                     Match xmlmatch = System.Text.RegularExpressions.Regex.Match(message.Content.String_t, @"fromusername=""(?<UserName>.*?)""(?:.*?)encryptusername=""(?<encryptusername>.*?)""(?:.*?)fromnickname=""(?<nick>.*?)""(?:.*?)content=""(?<content>.*?)""(?:.*?)ticket=""(?<ticket>.*?)""", System.Text.RegularExpressions.RegexOptions.Singleline);
                     if (xmlmatch.Success)
@@ -410,7 +410,7 @@ namespace Plugin
                         return;
                     }
                 }
-                if (message.MsgType == 51)
+                if (message.MsgType == (int)MessageType.StatusNotify)
                 {
                 }
                 else if (Conts.BACK_USERNAME.Contains(fromUsername))
@@ -432,7 +432,7 @@ namespace Plugin
                             NewMsgID = message.NewMsgId,
                         }
                     };
-                    if (message.MsgType != 1)
+                    if (message.MsgType != (int)MessageType.Text)
                     {
                         args.Content.Text = message.PushContent;
                         args.Content.Xml = System.Text.RegularExpressions.Regex.Replace(content, @"^(<\?xml version=""1.0""\?>)", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).TrimStart('\n').TrimEnd('\n');
@@ -462,7 +462,7 @@ namespace Plugin
                                 NewMsgID = message.NewMsgId
                             }
                         };
-                        if (message.MsgType != 1)
+                        if (message.MsgType != (int)MessageType.Text)
                         {
                             args.Content.Text = message.PushContent ?? "";
                             args.Content.Xml = System.Text.RegularExpressions.Regex.Replace(match.Groups["content"].Value, @"^(<\?xml version=""1.0""\?>)", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).TrimStart('\n').TrimEnd('\n');
@@ -493,7 +493,7 @@ namespace Plugin
                             NewMsgID = message.NewMsgId
                         }
                     };
-                    if (message.MsgType != 1)
+                    if (message.MsgType != (int)MessageType.Text)
                     {
                         args.Content.Text = message.PushContent ?? "";
                         args.Content.Xml = System.Text.RegularExpressions.Regex.Replace(content, @"^(<\?xml version=""1.0""\?>)", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).TrimStart('\n').TrimEnd('\n');
@@ -630,7 +630,7 @@ namespace Plugin
         #region 方法
         public static DateTime GetTime(this uint timestamp)
         {
-            DateTime dtStart = new DateTime(1970, 1, 1).ToLocalTime();
+            DateTime dtStart = DateTime.UnixEpoch.ToLocalTime();
             dtStart = dtStart.AddSeconds(timestamp);
             return dtStart;
         }
