@@ -521,11 +521,6 @@ namespace Plugin
             {
                 groups = new();
                 StaticData.GroupContacts.TryAdd(sender.WX.UserLogin, groups);
-                group = await sender.GetOrUpdateGroup(groupUsername);
-                if (group != null)
-                {
-                    groups.Add(group);
-                }
             }
 
             if (!groups.Any(t => t.Username == groupUsername))
